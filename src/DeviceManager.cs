@@ -57,6 +57,8 @@ namespace SystemTrayApp
                 Status = DeviceStatus.Connecting;
 
                 connectedToPortName = toPort;
+                if (OnStatusChange != null)
+                    OnStatusChange(toPort);
 
                 if (toPort == null) // Attempt to connect to all ports
                 {
@@ -85,8 +87,7 @@ namespace SystemTrayApp
                         }
                     }
                     // After a failed scan the status goes back to NotConnected and listeners get
-                    // null. A failed explicit port leaves the status at Connecting and raises no
-                    // event.
+                    // null, as after a failed explicit port.
                     if (!foundPort)
                     {
                         Status = DeviceStatus.NotConnected;
@@ -105,6 +106,12 @@ namespace SystemTrayApp
                         SetSpriteMode();
                         if (OnStatusChange != null)
                             OnStatusChange(toPort);
+                    }
+                    else
+                    {
+                        Status = DeviceStatus.NotConnected;
+                        if (OnStatusChange != null)
+                            OnStatusChange(null);
                     }
                 }
             }
@@ -254,10 +261,17 @@ namespace SystemTrayApp
             port.ReadTimeout = 1000;
             port.WriteTimeout = 1000;
 
+            // The size limit is checked before anything is sent, so the loader is never left
+            // waiting for data.
+            if (data.Length > 15728640)
+            {
+                throw new Exception("file size is too big");
+            }
+
             port.Write("*g");
             // The size byte counts 64 KiB units (512 * 128 = 65536). A 131072 byte buffer sends 2.
-            // Above 255 units the byte cast wraps, but the size check just after this line rejects
-            // anything over 15 MiB (240 units).
+            // Above 255 units the byte cast would wrap, but the size check above rejects anything
+            // over 15 MiB (240 units).
             buf[0] = (byte)((data.Length / 512 / 128));
             port.Write(buf, 0, 1);
             if (port.ReadByte() != (byte)'k')
@@ -265,12 +279,6 @@ namespace SystemTrayApp
                 throw new Exception("unexpected response");
             }
 
-            // The size limit is checked only after the size byte has already been sent and
-            // acknowledged.
-            if (data.Length > 15728640)
-            {
-                throw new Exception("file size is too big");
-            }
             SendData(data, port, 0, data.Length);
 
             port.Write("*rS");
@@ -405,13 +413,12 @@ namespace SystemTrayApp
             if (sheet != null && sheet.Frames != null && sheet.Frames.Count > 0  && File.Exists(pathToImage))
             {
                 // At most 100 frames are sent, and never more than the sheet holds. The header
-                // still carries the requested numFrames, though, so the device may be told to
-                // expect more frames than follow.
+                // carries the number of frames that are sent.
                 int numFramesToSend = (int)Math.Min(Math.Min(sheet.Frames.Count, 100), numFrames); 
                 // The 7-byte header holds: command, layer, frame count, starting frame,
                 // first-frame duration capped at 255, and tile width and height taken from frame
                 // 0. Every frame is assumed to share those dimensions.
-                currentPort.Write(new byte[] { (byte)MD_Command.PCBridge_Command_DrawAnimation, isBackground, numFrames, viewingFrameIndex, (byte)Math.Min(sheet.Frames[0].Duration, 255), (byte)(GetNearestDivBy8Size(sheet.Frames[0].Rect.Width) >> 3), (byte)(GetNearestDivBy8Size(sheet.Frames[0].Rect.Height) >> 3) }, 0, 7);
+                currentPort.Write(new byte[] { (byte)MD_Command.PCBridge_Command_DrawAnimation, isBackground, (byte)numFramesToSend, viewingFrameIndex, (byte)Math.Min(sheet.Frames[0].Duration, 255), (byte)(GetNearestDivBy8Size(sheet.Frames[0].Rect.Width) >> 3), (byte)(GetNearestDivBy8Size(sheet.Frames[0].Rect.Height) >> 3) }, 0, 7);
                 for (int v = 0; v < numFramesToSend; v++)
                 {
                     SendFrame(pathToImage, sheet.Frames[v]);
@@ -438,9 +445,8 @@ namespace SystemTrayApp
                     case "setmode":
                         {
                             byte mode = byte.Parse(commands[1]);
-                            // Mode 1 gets through this check even though sprite mode (0) is the
-                            // only defined mode.
-                            if (mode > 1)
+                            // Sprite mode (0) is the only defined mode.
+                            if (mode > 0)
                             {
                                 throw new IndexOutOfRangeException("Requested to change mode to a mode out of range! (expected 0, got " + mode + "!)");
                             }
@@ -463,12 +469,11 @@ namespace SystemTrayApp
                                 for (int i = 2; i < commands.Count; i++)
                                 {
                                     int value;
-                                    // Each colour is three octal-style digits, each from 0 to 7.
-                                    // The range check alone lets through values such as 8 or 99,
-                                    // which are then read digit by digit below.
-                                    if (!int.TryParse(commands[i], out value) || value < 0 || value > 777)
+                                    // Each colour is three octal-style digits, each from 0 to 7,
+                                    // which are read digit by digit below.
+                                    if (!int.TryParse(commands[i], out value) || commands[i].Length != 3 || commands[i].Any(digit => digit < '0' || digit > '7'))
                                     {
-                                        throw new IndexOutOfRangeException("Palette index parameter " + (i - 1) + " out of range. (expected 0 - 777, got " + value + "!)");
+                                        throw new IndexOutOfRangeException("Palette index parameter " + (i - 1) + " out of range. (expected three digits 0 - 7, got " + commands[i] + "!)");
                                     }
                                 }
                                 currentPort.Write(new byte[] { (byte)MD_Command.PCBridge_Command_UpdatePalette, palette }, 0, 2);
@@ -480,8 +485,8 @@ namespace SystemTrayApp
                                     // the first digit goes to red bits 1-3, the second to green
                                     // bits 5-7, and the third to blue in the high byte. For
                                     // example, "724" becomes the bytes 0x08, 0x4E.
-                                    paletteByteArray[i * 2] = (byte)((byte.Parse(commands[i + 2].Substring(0, 1)) << 1) + (byte.Parse(commands[i + 2].Substring(1, 1)) << 5));
-                                    paletteByteArray[(i * 2) + 1] = (byte)(byte.Parse(commands[i + 2].Substring(2, 1)) << 1);
+                                    paletteByteArray[(i * 2) + 1] = (byte)((byte.Parse(commands[i + 2].Substring(0, 1)) << 1) + (byte.Parse(commands[i + 2].Substring(1, 1)) << 5));
+                                    paletteByteArray[i * 2] = (byte)(byte.Parse(commands[i + 2].Substring(2, 1)) << 1);
                                 }
                                 currentPort.Write(paletteByteArray, 0, 32);
                             }

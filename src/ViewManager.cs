@@ -348,8 +348,8 @@ namespace SystemTrayApp
         /// </summary>
         private void AttemptToConnectToMD_Auto(object sender, EventArgs e)
         {
-            // A null port means automatic port selection, which matches the AUTO check where
-            // WhichPort is null.
+            // A null port means automatic port selection, which DeviceManager marks as "AUTO", so
+            // the AUTO item is checked where WhichPort is "AUTO".
             _deviceManager.Connect(null);
         }
 
@@ -405,7 +405,7 @@ namespace SystemTrayApp
             menuItem = new ToolStripMenuItem();
             menuItem.Text = "AUTO";
             menuItem.Click += new EventHandler(AttemptToConnectToMD_Auto);
-            menuItem.Checked = (whichPort == null); // AUTO means port = null
+            menuItem.Checked = (whichPort == null || whichPort == "AUTO"); // AUTO means port = null or "AUTO"
             menuItemSelectComPort.DropDownItems.Add(menuItem);
 
             for (int i = 0; i < array.Length; i++)

@@ -1,0 +1,9 @@
+using System.Windows.Media;
+
+namespace WpfFormLibrary.ViewModel
+{
+    public class StatusViewModel
+    {
+        public ImageSource Icon { get; set; }
+    }
+}
