@@ -11,7 +11,7 @@ namespace SystemTrayApp.Tests
         const string Palette = " 724 000 001 002 003 004 005 006 007 010 020 030 040 050 060 070";
 
         // Runs commands on a connected DeviceManager and returns the next count bytes the console got.
-        static async Task<byte[]> Send(int count, params string[] commands)
+        internal static async Task<byte[]> Send(int count, params string[] commands)
         {
             using (var console = new MegaDriveStandIn())
             {

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using MegaDrive;
 using Xunit;
 
 namespace SystemTrayApp.Tests
@@ -95,20 +94,6 @@ namespace SystemTrayApp.Tests
             png.Write(BigEndian((int)~crc), 0, 4);
         }
 
-        static async Task<byte[]> Send(string command, int count)
-        {
-            using (var console = new MegaDriveStandIn())
-            {
-                var device = new DeviceManager();
-                await device.Connect(console.AppPort);
-                console.Take(2);
-                device.SendCommandToDevice(command.Split(' ').ToList());
-                byte[] received = console.Take(count);
-                device.Disconnect();
-                return received;
-            }
-        }
-
         [Theory]
         [InlineData(4, false)]
         [InlineData(8, true)]
@@ -119,7 +104,7 @@ namespace SystemTrayApp.Tests
             // Vertical flip 1, layer 0, horizontal flip 1; then 2 by 1 tiles.
             byte[] expected = new byte[] { 2, 1, 1, 0, 0, 2, 1 }.Concat(Tiles(0, 0, 10, 3)).ToArray();
 
-            Assert.Equal(expected, await Send("drawsprite " + path + " 1 0 1", expected.Length));
+            Assert.Equal(expected, await CommandTests.Send(expected.Length, "drawsprite " + path + " 1 0 1"));
         }
 
         [Theory]
@@ -136,7 +121,7 @@ namespace SystemTrayApp.Tests
             // Three frames asked for, two in the sheet: the header says 2. Duration is capped at 255.
             byte[] expected = new byte[] { 3, 1, 2, 1, 255, 1, 1 }.Concat(Tiles(8, 0, 8, 8)).Concat(Tiles(16, 0, 8, 8)).ToArray();
 
-            Assert.Equal(expected, await Send("drawanimation " + Path.Combine(folder, "walk.json") + " 1 1 3", expected.Length));
+            Assert.Equal(expected, await CommandTests.Send(expected.Length, "drawanimation " + Path.Combine(folder, "walk.json") + " 1 1 3"));
         }
     }
 }
