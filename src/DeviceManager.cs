@@ -468,10 +468,9 @@ namespace SystemTrayApp
                             {
                                 for (int i = 2; i < commands.Count; i++)
                                 {
-                                    int value;
                                     // Each colour is three octal-style digits, each from 0 to 7,
                                     // which are read digit by digit below.
-                                    if (!int.TryParse(commands[i], out value) || commands[i].Length != 3 || commands[i].Any(digit => digit < '0' || digit > '7'))
+                                    if (commands[i].Length != 3 || commands[i].Any(digit => digit < '0' || digit > '7'))
                                     {
                                         throw new IndexOutOfRangeException("Palette index parameter " + (i - 1) + " out of range. (expected three digits 0 - 7, got " + commands[i] + "!)");
                                     }

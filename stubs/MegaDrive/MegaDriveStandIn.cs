@@ -65,13 +65,13 @@ namespace MegaDrive
         }
 
         /// <summary>
-        /// The next count bytes received after the handshake, or fewer when the time runs out.
+        /// The next count bytes received after the handshake, or fewer when none comes for 5 seconds.
         /// </summary>
-        public byte[] Take(int count, int timeoutMilliseconds = 5000)
+        public byte[] Take(int count)
         {
             var bytes = new System.Collections.Generic.List<byte>();
             byte b;
-            while (bytes.Count < count && received.TryTake(out b, timeoutMilliseconds))
+            while (bytes.Count < count && received.TryTake(out b, 5000))
             {
                 bytes.Add(b);
             }

@@ -13,7 +13,7 @@ namespace SystemTrayApp.Tests
     public class ConnectTests
     {
         // Each OnStatusChange as "Status port", the way the tray's ViewManager receives it.
-        public static List<string> Events(DeviceManager device)
+        static List<string> Events(DeviceManager device)
         {
             var events = new List<string>();
             device.OnStatusChange += port => events.Add(device.Status + " " + (port ?? "null"));
