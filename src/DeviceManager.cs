@@ -168,7 +168,8 @@ namespace SystemTrayApp
 
             // The handshake counts as passed when the device echoes "Aseprite_Begin" back. The
             // first byte must be 'A', and zero bytes are skipped. At most 10000 bytes are read
-            // before giving up, and any mismatched character fails at once.
+            // before giving up, and any mismatched character fails at once. A failed handshake
+            // closes the port.
             string str = "Aseprite_Begin";
             try
             {
@@ -207,6 +208,8 @@ namespace SystemTrayApp
                     currentPort = null;
                     return false;
                 }
+                currentPort.Close();
+                currentPort = null;
             }
             catch (Exception e)
             {
@@ -408,8 +411,8 @@ namespace SystemTrayApp
             SheetConverter converter = new SheetConverter();
             Sheet sheet = converter.Decode(json);
             // The image file is looked for next to the JSON, with the same base name and the
-            // sheet's image extension. This line runs before the null check on sheet below.
-            string pathToImage = Path.ChangeExtension(pathToAsepriteJSONFile, Path.GetExtension(sheet.Metadata.Image));
+            // sheet's image extension.
+            string pathToImage = Path.ChangeExtension(pathToAsepriteJSONFile, Path.GetExtension(sheet?.Metadata?.Image));
             if (sheet != null && sheet.Frames != null && sheet.Frames.Count > 0  && File.Exists(pathToImage))
             {
                 // At most 100 frames are sent, and never more than the sheet holds. The header
@@ -528,9 +531,9 @@ namespace SystemTrayApp
                                     {
                                         throw new IndexOutOfRangeException("Requested to draw animation tilemap index parameter out of range! (expected 0-1, got " + whichLayer + "!)");
                                     }
-                                    // The starting frame has to be within the frame count given in
-                                    // the fourth argument.
-                                    if (startTileMapIndex > endTilemapIndex)
+                                    // The starting frame index has to be below the frame count given
+                                    // in the fourth argument.
+                                    if (startTileMapIndex >= endTilemapIndex)
                                     {
                                         throw new IndexOutOfRangeException("Requested to draw animation showFrameIndex index parameter greater than number of frames to display!");
                                     }

@@ -34,12 +34,14 @@ namespace SystemTrayApp
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+                throw;
             }
         }
 
         public void Dispose()
         {
-            b.UnlockBits(bmd);
+            if (bmd != null)
+                b.UnlockBits(bmd);
         }
 
         public Color GetPixel(int x, int y)
@@ -233,8 +235,8 @@ namespace SystemTrayApp
         public void CopyData(Image8Bit fromSource, int offsetIntoSourceX, int offsetIntoSourceY, int offsetIntoDestX, int offsetIntoDestY, int width, int height)
         {
             // copy complete or partial image data into this one
-            int copyOverThisMuch = Math.Min(width, b.Width);
-            int copyOverThisMuchY = Math.Min(height, b.Height);
+            int copyOverThisMuch = Math.Min(width, b.Width - offsetIntoDestX);
+            int copyOverThisMuchY = Math.Min(height, b.Height - offsetIntoDestY);
             int sourceMaxX = fromSource.GetWidth();
             int sourceMaxY = fromSource.GetHeight();
             for (int x = 0; x < copyOverThisMuch && offsetIntoSourceX + x < sourceMaxX; x++)
@@ -252,6 +254,7 @@ namespace SystemTrayApp
         public Bitmap GetBitmap()
         {
             b.UnlockBits(bmd);
+            bmd = null;
             return b;
         }
         public void RelockBits()

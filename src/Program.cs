@@ -1,17 +1,19 @@
 using System;
 using System.Threading;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace SystemTrayApp
 {
+    [Guid("afcdff33-9a79-4933-bcc2-d752358fe362")]
     static class Program
     {
         [STAThread]
         static void Main()
         {
             bool mutextCreatedNew;
-            string mutexIdentification = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+            string mutexIdentification = typeof(Program).GUID.ToString();
             // A second start finds the named mutex already held and returns at once. The mutex is
             // held until Application.Run returns.
             using (Mutex mutex = new Mutex(false, mutexIdentification, out mutextCreatedNew))

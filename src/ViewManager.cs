@@ -79,12 +79,15 @@ namespace SystemTrayApp
             get
             {
                 // Builds a fresh WPF image on each call: the ready icon only for Ready, and the
-                // not-ready icon for every other status.
-                System.Drawing.Icon icon = (_deviceManager.Status == DeviceStatus.Ready) ? SystemTrayApp.Properties.Resources.ReadyIcon : SystemTrayApp.Properties.Resources.NotReadyIcon;
-                return Imaging.CreateBitmapSourceFromHIcon(
-                    icon.Handle,
-                    Int32Rect.Empty,
-                    System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                // not-ready icon for every other status. The image copies the icon, which is then
+                // disposed.
+                using (System.Drawing.Icon icon = (_deviceManager.Status == DeviceStatus.Ready) ? SystemTrayApp.Properties.Resources.ReadyIcon : SystemTrayApp.Properties.Resources.NotReadyIcon)
+                {
+                    return Imaging.CreateBitmapSourceFromHIcon(
+                        icon.Handle,
+                        Int32Rect.Empty,
+                        System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                }
             }
         }
 

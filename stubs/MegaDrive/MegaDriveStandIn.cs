@@ -27,18 +27,18 @@ namespace MegaDrive
 
         private readonly string folder;
         private readonly bool loader;
-        private readonly bool echo;
+        private readonly string handshakeReply;
         private readonly Process socat;
         private readonly SerialPort line;
         private readonly BlockingCollection<byte> received = new BlockingCollection<byte>();
         private volatile bool disposed;
 
         /// <param name="loader">Answer as the cartridge's loader, which takes a ROM first.</param>
-        /// <param name="echo">Echo the handshake as the display program does.</param>
-        public MegaDriveStandIn(bool loader = false, bool echo = true)
+        /// <param name="handshakeReply">The answer to the handshake: its echo, as the display program gives.</param>
+        public MegaDriveStandIn(bool loader = false, string handshakeReply = "Aseprite_Begin")
         {
             this.loader = loader;
-            this.echo = echo;
+            this.handshakeReply = handshakeReply;
             folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             AppPort = Path.Combine(folder, "app");
@@ -105,10 +105,7 @@ namespace MegaDrive
                 }
 
                 WaitFor("Aseprite_Begin");
-                if (echo)
-                {
-                    Answer("Aseprite_Begin");
-                }
+                Answer(handshakeReply);
                 while (true)
                 {
                     received.Add(Next());

@@ -50,6 +50,7 @@ namespace SystemTrayApp.Tests
         [InlineData("setmode 1")]
         [InlineData("updatepalette 4" + Palette)]
         [InlineData("updatepalette 0 708" + " 000 000 000 000 000 000 000 000 000 000 000 000 000 000 000")]
+        [InlineData("updatepalette 0 70" + " 000 000 000 000 000 000 000 000 000 000 000 000 000 000 000")]
         [InlineData("updatepalette 0 8" + " 000 000 000 000 000 000 000 000 000 000 000 000 000 000 000")]
         [InlineData("updatepalette 0 000")]
         [InlineData("setbackgroundcolour 64")]

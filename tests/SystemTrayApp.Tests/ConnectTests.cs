@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading.Tasks;
 using MegaDrive;
 using Xunit;
@@ -92,10 +95,23 @@ namespace SystemTrayApp.Tests
             Assert.Equal("AUTO", device.WhichPort());
         }
 
-        [Fact]
-        public async Task ConsoleThatDoesNotEchoTheHandshake_IsNotConnected()
+        // Whether this process still holds the port open, as /proc/self/fd shows.
+        static bool IsOpen(string port)
         {
-            using (var console = new MegaDriveStandIn(echo: false))
+            var target = new byte[256];
+            string device = Encoding.ASCII.GetString(target, 0, Math.Max(0, readlink(port, target, 256)));
+            return Directory.GetFiles("/proc/self/fd").Any(fd => Encoding.ASCII.GetString(target, 0, Math.Max(0, readlink(fd, target, 256))) == device);
+        }
+
+        [DllImport("libc")]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        [Theory]
+        [InlineData("")]
+        [InlineData("Z")]
+        public async Task ConsoleThatDoesNotEchoTheHandshake_IsNotConnected_AndThePortIsClosed(string reply)
+        {
+            using (var console = new MegaDriveStandIn(handshakeReply: reply))
             {
                 var device = new DeviceManager();
                 var events = Events(device);
@@ -104,6 +120,7 @@ namespace SystemTrayApp.Tests
 
                 Assert.Equal(DeviceStatus.NotConnected, device.Status);
                 Assert.Equal(new[] { "Connecting " + console.AppPort, "NotConnected null" }, events);
+                Assert.False(IsOpen(console.AppPort));
             }
         }
 

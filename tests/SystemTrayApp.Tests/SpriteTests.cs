@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -122,6 +124,24 @@ namespace SystemTrayApp.Tests
             byte[] expected = new byte[] { 3, 1, 2, 1, 255, 1, 1 }.Concat(Tiles(8, 0, 8, 8)).Concat(Tiles(16, 0, 8, 8)).ToArray();
 
             Assert.Equal(expected, await CommandTests.Send(expected.Length, "drawanimation " + Path.Combine(folder, "walk.json") + " 1 1 3"));
+        }
+
+        [Fact]
+        public void Image8Bit_CopyDataAtADestinationOffset_StaysInsideTheImage_AndDisposesAfterGetBitmap()
+        {
+            using (var source = new Image8Bit(new Bitmap(4, 1, PixelFormat.Format8bppIndexed)))
+            using (var dest = new Image8Bit(new Bitmap(4, 2, PixelFormat.Format8bppIndexed)))
+            {
+                for (int x = 0; x < 4; x++)
+                {
+                    source.SetPixel(x, 0, 5);
+                }
+                // A 4-pixel row copied to x = 2 keeps to that row: rows are 4 bytes apart.
+                dest.CopyData(source, 0, 0, 2, 0, 4, 1);
+
+                Assert.Equal(new[] { 0, 0, 5, 5, 0, 0, 0, 0 }, Enumerable.Range(0, 8).Select(i => dest.GetPixelColourIndex(i % 4, i / 4)));
+                dest.GetBitmap();
+            }
         }
     }
 }
