@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
