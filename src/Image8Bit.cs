@@ -66,11 +66,11 @@ namespace SystemTrayApp
                 // otherwise, 4bpp.
                 if ((x % 2) == 0)
                 {
-                    return LowByte(ptr[(y * bmd.Stride) + (x >> 1)]);
+                    return UpperNibble(ptr[(y * bmd.Stride) + (x >> 1)]);
                 }
                 else
                 {
-                    return HighByte(ptr[(y * bmd.Stride) + (x >> 1)]);
+                    return LowerNibble(ptr[(y * bmd.Stride) + (x >> 1)]);
                 }
             }
         }
@@ -78,7 +78,7 @@ namespace SystemTrayApp
         /// <summary>
         /// Returns the upper four bits, which hold the even pixel of a pair.
         /// </summary>
-        private int LowByte(Byte zahl)
+        private int UpperNibble(Byte zahl)
         {
             return zahl >> 4;
         }
@@ -86,7 +86,7 @@ namespace SystemTrayApp
         /// <summary>
         /// Returns the lower four bits, which hold the odd pixel of a pair.
         /// </summary>
-        private int HighByte(Byte zahl)
+        private int LowerNibble(Byte zahl)
         {
             return (zahl & 0xF);
         }
