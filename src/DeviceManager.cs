@@ -170,10 +170,10 @@ namespace SystemTrayApp
             // first byte must be 'A', and zero bytes are skipped. At most 10000 bytes are read
             // before giving up, and any mismatched character fails at once. A failed handshake
             // closes the port.
-            string str = "Aseprite_Begin";
+            string handshake = "Aseprite_Begin";
             try
             {
-                currentPort.Write(str);
+                currentPort.Write(handshake);
                 int devicePresent = currentPort.ReadByte();
                 if (devicePresent == 'A')
                 {
@@ -186,7 +186,7 @@ namespace SystemTrayApp
 
                         if (deviceRead != 0)
                         {
-                            if (deviceRead == str[c++])
+                            if (deviceRead == handshake[c++])
                             {
                                 // By this point c has walked past index 13, the last character of
                                 // the 14-character string, so the whole echo has matched.
@@ -387,11 +387,11 @@ namespace SystemTrayApp
                             {
                                 for (int x = 0; x < 8; x += 2)
                                 {
-                                    int t = (nsx * 8) + x >= width || ((nsy * 8) + y >= height) ? 0 : img.GetPixelColourIndex((nsx * 8) + x + offsetX, (nsy * 8) + y + offsetY);
-                                    int st = (nsx * 8) + x + 1 >= width || ((nsy * 8) + y >= height) ? 0 : img.GetPixelColourIndex((nsx * 8) + (x + 1) + offsetX, (nsy * 8) + y + offsetY);
+                                    int leftPixel = (nsx * 8) + x >= width || ((nsy * 8) + y >= height) ? 0 : img.GetPixelColourIndex((nsx * 8) + x + offsetX, (nsy * 8) + y + offsetY);
+                                    int rightPixel = (nsx * 8) + x + 1 >= width || ((nsy * 8) + y >= height) ? 0 : img.GetPixelColourIndex((nsx * 8) + (x + 1) + offsetX, (nsy * 8) + y + offsetY);
                                     // The colour indices are assumed to fit in 4 bits. A larger
                                     // index would spill into the other nibble.
-                                    byte pixel = (byte)((t << 4) | st);
+                                    byte pixel = (byte)((leftPixel << 4) | rightPixel);
                                     currentPort.Write(new byte[] { pixel }, 0, 1);
                                 }
                             }
@@ -522,10 +522,10 @@ namespace SystemTrayApp
                         {
                             if (commands.Count == 5)
                             {
-                                byte startTileMapIndex = 0;
+                                byte viewingFrameIndex = 0;
                                 byte whichLayer = 0;
-                                byte endTilemapIndex = 0;
-                                if (byte.TryParse(commands[3], out startTileMapIndex) && byte.TryParse(commands[2], out whichLayer) && byte.TryParse(commands[4], out endTilemapIndex))
+                                byte numFrames = 0;
+                                if (byte.TryParse(commands[3], out viewingFrameIndex) && byte.TryParse(commands[2], out whichLayer) && byte.TryParse(commands[4], out numFrames))
                                 {
                                     if (whichLayer > 1)
                                     {
@@ -533,22 +533,22 @@ namespace SystemTrayApp
                                     }
                                     // The starting frame index has to be below the frame count given
                                     // in the fourth argument.
-                                    if (startTileMapIndex >= endTilemapIndex)
+                                    if (viewingFrameIndex >= numFrames)
                                     {
                                         throw new IndexOutOfRangeException("Requested to draw animation showFrameIndex index parameter greater than number of frames to display!");
                                     }
                                     // A byte can never be below zero, so these two checks never
                                     // fire.
-                                    if (startTileMapIndex < 0)
+                                    if (viewingFrameIndex < 0)
                                     {
                                         throw new IndexOutOfRangeException("Requested to draw animation showFrameIndex index parameter less than zero!");
                                     }
-                                    if (endTilemapIndex < 0)
+                                    if (numFrames < 0)
                                     {
                                         throw new IndexOutOfRangeException("Requested to draw animation numFrames index parameter less than zero!");
                                     }
 
-                                    SendAnimation(commands[1], whichLayer, startTileMapIndex, endTilemapIndex);
+                                    SendAnimation(commands[1], whichLayer, viewingFrameIndex, numFrames);
                                 }
                                 else
                                     throw new IndexOutOfRangeException("Requested to draw a sprite animation but the current frame parameter or foreground/background parameter (should be 0 or 1) is not correct!");
