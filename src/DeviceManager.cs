@@ -190,7 +190,7 @@ namespace SystemTrayApp
                             {
                                 // By this point c has walked past index 13, the last character of
                                 // the 14-character string, so the whole echo has matched.
-                                if (c == 14)
+                                if (c == handshake.Length)
                                 {
                                     // Assume its all good now after 14 chars!
                                     return true;
@@ -417,7 +417,7 @@ namespace SystemTrayApp
             {
                 // At most 100 frames are sent, and never more than the sheet holds. The header
                 // carries the number of frames that are sent.
-                int numFramesToSend = (int)Math.Min(Math.Min(sheet.Frames.Count, 100), numFrames); 
+                int numFramesToSend = Math.Min(Math.Min(sheet.Frames.Count, 100), numFrames); 
                 // The 7-byte header holds: command, layer, frame count, starting frame,
                 // first-frame duration capped at 255, and tile width and height taken from frame
                 // 0. Every frame is assumed to share those dimensions.
@@ -490,7 +490,7 @@ namespace SystemTrayApp
                                     paletteByteArray[(i * 2) + 1] = (byte)((byte.Parse(commands[i + 2].Substring(0, 1)) << 1) + (byte.Parse(commands[i + 2].Substring(1, 1)) << 5));
                                     paletteByteArray[i * 2] = (byte)(byte.Parse(commands[i + 2].Substring(2, 1)) << 1);
                                 }
-                                currentPort.Write(paletteByteArray, 0, 32);
+                                currentPort.Write(paletteByteArray, 0, paletteByteArray.Length);
                             }
                         }
                         else
