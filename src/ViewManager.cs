@@ -194,7 +194,7 @@ namespace SystemTrayApp
             if (_statusView != null) _statusView.Icon = appIcon;
         }
 
-        private void startStopReaderItem_Click(object sender, EventArgs e)
+        private void stopDeviceItem_Click(object sender, EventArgs e)
         {
             // In every other status this click does nothing.
             if (_deviceManager.Status == DeviceStatus.Ready || _deviceManager.Status == DeviceStatus.Connecting)
@@ -207,7 +207,7 @@ namespace SystemTrayApp
         /// Works only with a remembered port. From Ready it waits 500 ms between closing the port
         /// and reopening it. From Connecting it calls Connect without disconnecting first.
         /// </summary>
-        private async void restartReaderItem_Click(object sender, EventArgs e)
+        private async void restartDeviceItem_Click(object sender, EventArgs e)
         {
             if (lastUsedCOMPort != null && lastUsedCOMPort.Length > 0)
             {
@@ -401,7 +401,7 @@ namespace SystemTrayApp
             // add the list of COM ports as menu items:
             ToolStripMenuItem menuItemSelectComPort = new ToolStripMenuItem();
             menuItemSelectComPort.Text = _deviceManager.Status == DeviceStatus.Ready ? "Connected to " + _deviceManager.WhichPort() : "Connect";
-            string[] array = System.IO.Ports.SerialPort.GetPortNames();
+            string[] portNames = System.IO.Ports.SerialPort.GetPortNames();
 
             string whichPort = _deviceManager.WhichPort();// valid but if we're not connected, we'll still get back what the last port was, and different DeviceModules may calculate this differently
 
@@ -411,13 +411,13 @@ namespace SystemTrayApp
             menuItem.Checked = (whichPort == null || whichPort == "AUTO"); // AUTO means port = null or "AUTO"
             menuItemSelectComPort.DropDownItems.Add(menuItem);
 
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < portNames.Length; i++)
             {
                 menuItem = new ToolStripMenuItem();
-                menuItem.Text = array[i];
+                menuItem.Text = portNames[i];
                 // This is an exact, case-sensitive string match against the port reported by the
                 // device manager.
-                menuItem.Checked = (whichPort != null && array[i].Equals(whichPort));
+                menuItem.Checked = (whichPort != null && portNames[i].Equals(whichPort));
                 menuItem.Click += new EventHandler(AttemptToConnectToMD_COM);
                 menuItemSelectComPort.DropDownItems.Add(menuItem);
             }
@@ -428,12 +428,12 @@ namespace SystemTrayApp
 
             // Reconnect to the last used port
             _restartDeviceMenuItem = ToolStripMenuItemWithHandler("Reconnect", "Reconnects to the Mega Drive",
-                        new EventHandler(restartReaderItem_Click));
+                        new EventHandler(restartDeviceItem_Click));
             _notifyIcon.ContextMenuStrip.Items.Add(_restartDeviceMenuItem);
 
             // Disconnect from the device being captured
             _stopDeviceMenuItem = ToolStripMenuItemWithHandler("Disconnect", "Disconnects from the Mega Drive",
-                        new EventHandler(startStopReaderItem_Click));
+                        new EventHandler(stopDeviceItem_Click));
             _notifyIcon.ContextMenuStrip.Items.Add(_stopDeviceMenuItem);
             
             // Separator
