@@ -11,13 +11,13 @@ namespace SystemTrayApp
         [STAThread]
         static void Main()
         {
-            bool mutextCreatedNew;
+            bool mutexCreatedNew;
             string mutexIdentification = typeof(Program).GUID.ToString();
             // A second start finds the named mutex already held and returns at once. The mutex is
             // held until Application.Run returns.
-            using (Mutex mutex = new Mutex(false, mutexIdentification, out mutextCreatedNew))
+            using (Mutex mutex = new Mutex(false, mutexIdentification, out mutexCreatedNew))
             {
-                if (!mutextCreatedNew)
+                if (!mutexCreatedNew)
                 {
                     return;
                 }
